@@ -143,12 +143,22 @@ namespace BKToolboxInstaller
 			#endregion
 		}
 
+		private static Type GetVisualStudioType(string visualStudioProgID)
+		{
+			string strTypeName = System.Configuration.ConfigurationManager.AppSettings[visualStudioProgID];
+
+			if (strTypeName != null)
+				return Type.GetType(strTypeName, true);
+			else
+				return Type.GetTypeFromProgID(visualStudioProgID);
+		}
+
 		private static void Install(string visualStudioProgID, string assemblyFile, string toolBoxTabName, AssemblyShareMethod assemblyShareMethod)
 		{
 			try
 			{
 				// Late-bind to an instance of Visual Studio .NET.
-				Type tyVSNET = Type.GetTypeFromProgID(visualStudioProgID);
+				Type tyVSNET = GetVisualStudioType(visualStudioProgID);
 				DTE dte = System.Activator.CreateInstance(tyVSNET) as DTE;
 
 				Window wndToolbox = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
@@ -197,7 +207,7 @@ namespace BKToolboxInstaller
 					default:
 						Assembly asmThis = Assembly.LoadFile(assemblyFile);
 
-						string strREGVALNAME = Path.GetFileNameWithoutExtension(asmThis.Location) + " v" + asmThis.GetName().Version.Major + "." + asmThis.GetName().Version.Minor + "." + asmThis.GetName().Version.Revision + "." + asmThis.GetName().Version.Build;
+						string strREGVALNAME = Path.GetFileNameWithoutExtension(asmThis.Location) + " v" + asmThis.GetName().Version.Major + "." + asmThis.GetName().Version.Minor + "." + asmThis.GetName().Version.Build + "." + asmThis.GetName().Version.Revision;
 
 						RegistryKey rkReg = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\.NETFramework\AssemblyFolders\" + strREGVALNAME);
 
@@ -220,7 +230,7 @@ namespace BKToolboxInstaller
 			try
 			{
 				// Late-bind to an instance of Visual Studio .NET.
-				Type tyVSNET = Type.GetTypeFromProgID(visualStudioProgID);
+				Type tyVSNET = GetVisualStudioType(visualStudioProgID);
 				DTE dte = System.Activator.CreateInstance(tyVSNET) as DTE;
 
 				Window wndToolbox = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
@@ -253,7 +263,7 @@ namespace BKToolboxInstaller
 					default:
 						Assembly asmThis = Assembly.LoadFile(assemblyFile);
 
-						string strREGVALNAME = Path.GetFileNameWithoutExtension(asmThis.Location) + " v" + asmThis.GetName().Version.Major + "." + asmThis.GetName().Version.Minor + "." + asmThis.GetName().Version.Revision + "." + asmThis.GetName().Version.Build;
+						string strREGVALNAME = Path.GetFileNameWithoutExtension(asmThis.Location) + " v" + asmThis.GetName().Version.Major + "." + asmThis.GetName().Version.Minor + "." + asmThis.GetName().Version.Build + "." + asmThis.GetName().Version.Revision;
 
 						Registry.LocalMachine.DeleteSubKey(@"Software\Microsoft\.NETFramework\AssemblyFolders\" + strREGVALNAME, false);
 
