@@ -46,13 +46,15 @@ namespace BKToolboxInstaller.Tests
 		}
 
 		// A component assembly of version 1.2.3.4, compiled with Mono's mcs.
-		private static string Component(string name, string options)
+		private static string Component(string name, bool strongNamed)
 		{
 			string strDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
 			Directory.CreateDirectory(strDir);
 			File.WriteAllText(Path.Combine(strDir, name + ".cs"), "[assembly: System.Reflection.AssemblyVersion(\"1.2.3.4\")] public class Gauge : System.ComponentModel.Component {}");
-			Run(strDir, "mcs", "-t:library " + options + " " + name + ".cs");
+			if (strongNamed)
+				Run(strDir, "sn", "-k key.snk");
+			Run(strDir, "mcs", "-t:library " + (strongNamed ? "-keyfile:key.snk " : "") + name + ".cs");
 			return Path.Combine(strDir, name + ".dll");
 		}
 
@@ -78,7 +80,7 @@ namespace BKToolboxInstaller.Tests
 		[Fact]
 		public void InstallPutsTabOnBothToolboxesAndRegistersFolder()
 		{
-			string strDll = Component("Dials", "");
+			string strDll = Component("Dials", false);
 
 			InstallUtil("/AssemblyFile=" + strDll, "/ToolBoxTabName=Gauges");
 
@@ -95,7 +97,7 @@ namespace BKToolboxInstaller.Tests
 		[Fact]
 		public void InstallForOneVersionNamesTabAfterFileAndReplacesIt()
 		{
-			string strDll = Component("Meters", "");
+			string strDll = Component("Meters", false);
 
 			InstallUtil("/AssemblyFile=" + strDll, "/VisualStudioVersionInstall=2003");
 			InstallUtil("/AssemblyFile=" + strDll, "/VisualStudioVersionInstall=2003");
@@ -109,7 +111,7 @@ namespace BKToolboxInstaller.Tests
 		[Fact]
 		public void UninstallTakesTabAndFolderOff()
 		{
-			string strDll = Component("Scales", "");
+			string strDll = Component("Scales", false);
 
 			InstallUtil("/AssemblyFile=" + strDll);
 			InstallUtil("/u", "/AssemblyFile=" + strDll);
@@ -117,6 +119,38 @@ namespace BKToolboxInstaller.Tests
 			Assert.DoesNotContain("Scales", Toolbox("2002"));
 			Assert.DoesNotContain("Scales", Toolbox("2003"));
 			Assert.Null(AssemblyFolder("Scales"));
+		}
+
+		[Fact]
+		public void GacShareInstallsStrongNamedAssemblyIntoGacAndUninstallRemovesIt()
+		{
+			string strDll = Component("Barometers", true);
+
+			try
+			{
+				InstallUtil("/AssemblyFile=" + strDll, "/AssemblyShareMethod=gac");
+
+				Assert.Contains("Barometers, Version=1.2.3.4", Run(Path.GetTempPath(), "gacutil", "-l Barometers"));
+				Assert.Null(AssemblyFolder("Barometers"));
+			}
+			finally
+			{
+				InstallUtil("/u", "/AssemblyFile=" + strDll, "/AssemblyShareMethod=gac");
+			}
+
+			Assert.DoesNotContain("Barometers", Run(Path.GetTempPath(), "gacutil", "-l Barometers"));
+		}
+
+		[Fact]
+		public void GacShareFallsBackToRegistryWithoutStrongName()
+		{
+			string strDll = Component("Thermometers", false);
+
+			InstallUtil("/AssemblyFile=" + strDll, "/AssemblyShareMethod=gac");
+
+			Assert.Equal(Path.GetDirectoryName(strDll), AssemblyFolder("Thermometers"));
+
+			InstallUtil("/u", "/AssemblyFile=" + strDll, "/AssemblyShareMethod=gac");
 		}
 	}
 }
