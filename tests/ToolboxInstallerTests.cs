@@ -36,7 +36,7 @@ namespace BKToolboxInstaller.Tests
 		{
 			ProcessStartInfo psi = new ProcessStartInfo(fileName, arguments) { WorkingDirectory = directory, UseShellExecute = false, RedirectStandardOutput = true };
 
-			using (Process proc = System.Diagnostics.Process.Start(psi))
+			using (Process proc = Process.Start(psi))
 			{
 				string strOutput = proc.StandardOutput.ReadToEnd();
 
@@ -86,8 +86,10 @@ namespace BKToolboxInstaller.Tests
 
 			foreach (string strVersion in new string[] { "2002", "2003" })
 			{
-				Assert.Single(Toolbox(strVersion), "Gauges");
-				Assert.Contains("\tGauges\t" + strDll, Toolbox(strVersion));
+				string[] lines = Toolbox(strVersion);
+
+				Assert.Single(lines, "Gauges");
+				Assert.Contains("\tGauges\t" + strDll, lines);
 			}
 			Assert.Equal(Path.GetDirectoryName(strDll), AssemblyFolder("Dials"));
 
