@@ -71,10 +71,16 @@ namespace BKToolboxInstaller.Tests
 		}
 
 		[Fact]
-		public void MissingAssemblyFileIsRefused()
+		public void MissingOrUnloadableAssemblyFileIsRefused()
 		{
 			Assert.Equal("1 The assembly (/nowhere/Gauges.dll) does not exist!" + Environment.NewLine, InstallUtil("/AssemblyFile=/nowhere/Gauges.dll", "/ToolBoxTabName=Gauges"));
 			Assert.Equal("1 The assembly () does not exist!" + Environment.NewLine, InstallUtil("/ToolBoxTabName=Gauges"));
+
+			string strNotes = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll");
+
+			File.WriteAllText(strNotes, "not an assembly");
+			Assert.StartsWith("1 The install for VisualStudio.DTE.7.1 failed: ", InstallUtil("/AssemblyFile=" + strNotes, "/VisualStudioVersionInstall=2003", "/ToolBoxTabName=Notes"));
+			Assert.StartsWith("1 The uninstall for VisualStudio.DTE.7.1 failed: ", InstallUtil("/u", "/AssemblyFile=" + strNotes, "/VisualStudioVersionInstall=2003", "/ToolBoxTabName=Notes"));
 		}
 
 		[Fact]

@@ -220,8 +220,9 @@ namespace BKToolboxInstaller
 						break;
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				throw new InstallException("The install for " + visualStudioProgID + " failed: " + e.Message, e);
 			}
 		}
 
@@ -271,8 +272,9 @@ namespace BKToolboxInstaller
 						break;						
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				throw new InstallException("The uninstall for " + visualStudioProgID + " failed: " + e.Message, e);
 			}
 		}
 
