@@ -161,7 +161,7 @@ namespace BKToolboxInstaller
 				Type tyVSNET = GetVisualStudioType(visualStudioProgID);
 				DTE dte = System.Activator.CreateInstance(tyVSNET) as DTE;
 
-				Window wndToolbox = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+				Window wndToolbox = dte.Windows.Item(Constants.vsWindowKindToolbox);
 
 				ToolBox tx = (ToolBox)wndToolbox.Object;
 			
@@ -234,7 +234,7 @@ namespace BKToolboxInstaller
 				Type tyVSNET = GetVisualStudioType(visualStudioProgID);
 				DTE dte = System.Activator.CreateInstance(tyVSNET) as DTE;
 
-				Window wndToolbox = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+				Window wndToolbox = dte.Windows.Item(Constants.vsWindowKindToolbox);
 
 				ToolBox tx = (ToolBox)wndToolbox.Object;
 			
