@@ -62,9 +62,9 @@ namespace BKToolboxInstaller
 		{
 			Assembly asmTest = System.Reflection.Assembly.LoadFile(assemblyFileName);
 
-			byte[] pbkt = asmTest.GetName().GetPublicKey();
+			byte[] pbPublicKey = asmTest.GetName().GetPublicKey();
 
-			if ((pbkt != null) && (pbkt.Length > 0))
+			if ((pbPublicKey != null) && (pbPublicKey.Length > 0))
 				return true;
 			else
 				return false;
